@@ -45,13 +45,13 @@ public class PostgreSqlServiceCollectionExtensionsTests : List<string>, ILoggerP
     [Fact]
     public void CallbacksRunOnTheBuilderAfterTheLoggerFactory()
     {
-        using var provider = Services("Quiet", "Host=quiet")
+        using var provider = Services("Own", "Host=own")
             .AddPostgreSqlDatabase(null, builder => builder.ConnectionStringBuilder.Database = "built")
-            .AddPostgreSqlDatabase((_, builder) => builder.UseLoggerFactory(new LoggerFactory(new[] { this })), "Quiet")
+            .AddPostgreSqlDatabase((_, builder) => builder.UseLoggerFactory(new LoggerFactory(new[] { this })), "Own")
             .BuildServiceProvider();
         Assert.Contains("Database=built", provider.GetRequiredService<DbDataSource>().ConnectionString);
         Clear();
-        provider.GetRequiredKeyedService<DbDataSource>("Quiet");
+        provider.GetRequiredKeyedService<DbDataSource>("Own");
         Assert.NotEmpty(this);
         Assert.Throws<ArgumentNullException>(() => Services("", null)
             .AddPostgreSqlDatabase((Action<IServiceProvider, NpgsqlDataSourceBuilder>)null!));
