@@ -8,6 +8,7 @@
 using System;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Npgsql;
 using System.Data.Common;
 
@@ -48,7 +49,7 @@ public static class PostgreSqlServiceCollectionExtensions
             // original, possibly null, name.
             var databaseName = name ?? "Default";
             var builder = ReadBuilder(provider.GetRequiredService<IConfiguration>(), databaseName);
-            builder.UseLoggerFactory(provider.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>());
+            builder.UseLoggerFactory(provider.GetRequiredService<ILoggerFactory>());
             // Runs after the logger factory is attached, so the callback can override it.
             configure?.Invoke(provider, builder);
 
